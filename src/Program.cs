@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 namespace EanGeneratorApp {
     static class Program {
-        const string Api = "https://ean-license.example";
+        static readonly string Api = Environment.GetEnvironmentVariable("EAN_API") ?? "https://ean-license.example";
         const int BatchSize = 10000;
         static readonly string StatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EAN13Generator", "session.dat");
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -69,9 +69,9 @@ namespace EanGeneratorApp {
             }
             if (args.Length > 0 && args[0] == "--connection-test") {
                 try {
-                    var request = (HttpWebRequest)WebRequest.Create("https://ean-license.example/health"); request.Timeout = 12000;
+                    var request = (HttpWebRequest)WebRequest.Create(Api + "/health"); request.Timeout = 12000;
                     using (var response = (HttpWebResponse)request.GetResponse()) if (response.StatusCode != HttpStatusCode.OK) Environment.Exit(3);
-                } catch { Environment.Exit(4); }
+                } catch (WebException ex) when (ex.Response != null) { Environment.Exit(3); } catch { Environment.Exit(4); }
                 return;
             }
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
