@@ -86,7 +86,7 @@ namespace EanLicenseServer {
                 throw new Refusal(400, "请求无效：需要 7 位前缀、连续模式和不超过 90000 的 5 位起始值。");
             if (requestId.Length == 0 || !batchByRequest.TryGetValue(requestId, out batchId)) {
                 var batch = new List<string>(10000);
-                for (int i = 0; i < 10000; i++) { string body12 = variablePrefix + (int.Parse(startNumber) + i).ToString("D5"); batch.Add(body12 + CheckDigit(body12)); }
+                for (int i = 0, first = int.Parse(startNumber); i < 10000; i++) { string body12 = variablePrefix + (first + i).ToString("D5"); batch.Add(body12 + CheckDigit(body12)); }
                 if (batch.Any(issued.Contains)) throw new Refusal(409, "该号段中已有号码发放过，请更换厂商代码或起始值。");
                 issued.UnionWith(batch);
                 batchId = Guid.NewGuid().ToString("N"); batches[batchId] = batch;
