@@ -27,6 +27,7 @@ namespace EanGenerator.Tests {
         public static Type Program;
         static readonly List<string> serverLines = new List<string>();
         static Process server;
+        static Thread ui;
         static readonly List<string> shown = new List<string>();
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         static int batches;
@@ -37,7 +38,7 @@ namespace EanGenerator.Tests {
         public App() {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             Environment.SetEnvironmentVariable("EAN_API", Url);
-            var ui = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            ui = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA); ui.Start();
             server = Mono(Path.Combine(Dir, "EanLicenseServer.exe"), Url.Split(':')[2]);
             new Thread(() => { for (string line; (line = server.StandardOutput.ReadLine()) != null; ) lock (serverLines) serverLines.Add(line); }) { IsBackground = true }.Start();
@@ -45,6 +46,7 @@ namespace EanGenerator.Tests {
             Program = Assembly.LoadFrom(Path.Combine(Dir, "EanGenerator.exe")).GetType("EanGeneratorApp.Program", true);
         }
         public void Dispose() {
+            work.CompleteAdding(); ui.Join();
             try { server.Kill(); } catch (InvalidOperationException) { }
             if (Directory.Exists(Data)) Directory.Delete(Data, true);
         }
