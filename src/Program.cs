@@ -33,7 +33,7 @@ namespace EanGeneratorApp {
         static readonly HashSet<int> selectionExceptions = new HashSet<int>();
         static bool allChecked = true;
         static readonly List<string> codes = new List<string>();
-        static string currentBatchId = "";
+        static string currentBatchId = "", listSummary = "尚未生成";
         static string pendingRequestId = "", pendingRequestFingerprint = "";
         static bool zipExportActive;
 
@@ -194,9 +194,9 @@ namespace EanGeneratorApp {
                 using (var response = (HttpWebResponse)request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return Json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());
             } catch (WebException ex) {
                 // A JSON error body with an "error" field becomes the user-facing message and
-                // propagates. A body without that field raises KeyNotFoundException, which is
-                // swallowed, so the code falls through to the transport-status messages below.
-                if (ex.Response != null) { using (var reader = new StreamReader(ex.Response.GetResponseStream())) try { var errorBody = Json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd()); throw new Exception(Convert.ToString(errorBody["error"])); } catch (KeyNotFoundException) { } }
+                // propagates. Any other body (no such field, or not JSON at all, as from a gateway)
+                // is ignored, so the code falls through to the transport-status messages below.
+                if (ex.Response != null) { string error = null; using (var reader = new StreamReader(ex.Response.GetResponseStream())) try { var errorBody = Json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd()); error = Convert.ToString(errorBody["error"]); } catch (Exception) { } if (error != null) throw new Exception(error); }
                 if (ex.Status == WebExceptionStatus.SecureChannelFailure || ex.Status == WebExceptionStatus.TrustFailure) throw new Exception("安全连接失败（TLS 或证书错误），请检查系统时间和 Windows 更新。", ex);
                 if (ex.Status == WebExceptionStatus.Timeout) throw new Exception("连接授权服务超时，请稍后重试。", ex);
                 throw new Exception("无法连接授权服务，请检查网络或稍后重试。", ex);
@@ -297,14 +297,14 @@ namespace EanGeneratorApp {
             // always exists. The check and selection state is reset to "all checked" for the new
             // batch.
             allChecked = true; selectionExceptions.Clear(); codeGrid.RowCount = codes.Count; codeGrid.ClearSelection(); codeGrid.CurrentCell = codeGrid.Rows[0].Cells[1]; codeGrid.Invalidate(); emptyHint.Visible = false;
-            batchSummary.Text = "本批 10,000 个 · 服务器用时 " + (Convert.ToDouble(result["elapsedMs"]) / 1000.0).ToString("0.00") + " 秒";
+            batchSummary.Text = listSummary = "本批 10,000 个 · 服务器用时 " + (Convert.ToDouble(result["elapsedMs"]) / 1000.0).ToString("0.00") + " 秒";
             UpdateSelectionSummary(); exportButton.Enabled = true; exportTextButton.Enabled = true; copyButton.Enabled = true; zipButton.Enabled = true; checkButton.Enabled = true; Preview(codes[0]);
         }
         /// <summary>
         /// The old preview is detached from the PictureBox before it is disposed, so the control
         /// never paints a disposed image.
         /// </summary>
-        static void ClearList() { codes.Clear(); currentBatchId = ""; codeGrid.RowCount = 0; allChecked = true; selectionExceptions.Clear(); emptyHint.Visible = true; batchSummary.Text = "尚未生成"; selectedCode.Text = "点击列表中的号码查看条码"; Image old = picture.Image; picture.Image = null; if (old != null) old.Dispose(); exportButton.Enabled = false; exportTextButton.Enabled = false; copyButton.Enabled = false; zipButton.Enabled = false; checkButton.Enabled = false; UpdateSelectionSummary(); }
+        static void ClearList() { codes.Clear(); currentBatchId = ""; codeGrid.RowCount = 0; allChecked = true; selectionExceptions.Clear(); emptyHint.Visible = true; batchSummary.Text = listSummary = "尚未生成"; selectedCode.Text = "点击列表中的号码查看条码"; Image old = picture.Image; picture.Image = null; if (old != null) old.Dispose(); exportButton.Enabled = false; exportTextButton.Enabled = false; copyButton.Enabled = false; zipButton.Enabled = false; checkButton.Enabled = false; UpdateSelectionSummary(); }
         static void CheckCurrentBatch() { if (currentBatchId.Length == 0) throw new Exception("请先生成或打开一个批次。"); var r = Call("/v1/batches/check", new { device = device, batchId = currentBatchId }, true); MessageBox.Show("格式及校验位通过：" + Convert.ToInt32(r["formatValid"]).ToString("N0") + " / " + Convert.ToInt32(r["count"]).ToString("N0") + "\r\n本系统发号记录：" + Convert.ToInt32(r["recorded"]).ToString("N0") + "\r\n\r\n此检测不验证 GS1 注册或亚马逊等平台是否接受。", "批量自检"); }
         static List<string> CreateBatch(string p, bool sequential, string startNumber, int n) {
             foreach (char ch in p) if (ch < '0' || ch > '9') throw new Exception("前缀只能填写数字。");
@@ -371,9 +371,9 @@ namespace EanGeneratorApp {
                 worker.DoWork += (s, e) => { using (var output = new FileStream(destination, FileMode.Create, FileAccess.Write)) WriteImagesZip(output, chosen, progress => worker.ReportProgress(progress)); };
                 worker.ProgressChanged += (s, e) => batchSummary.Text = "正在打包条码图片 " + e.ProgressPercentage.ToString("N0") + " / " + chosen.Count.ToString("N0");
                 worker.RunWorkerCompleted += (s, e) => {
-                    // The ZIP button is re-enabled only if a batch is still loaded, because the
-                    // list may have been cleared during the export.
-                    zipExportActive = false; zipButton.Enabled = codes.Count > 0; batchSummary.Text = "本批 10,000 个 EAN-13";
+                    // The ZIP button is re-enabled only if a batch is still loaded, and the summary
+                    // goes back to the list's own, because the list may have been cleared during the export.
+                    zipExportActive = false; zipButton.Enabled = codes.Count > 0; batchSummary.Text = listSummary;
                     if (e.Error != null) MessageBox.Show("导出失败，目标文件可能不完整：" + e.Error.Message, "导出失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     else MessageBox.Show("已导出 " + chosen.Count.ToString("N0") + " 张条码图片。", "导出完成");
                     worker.Dispose();

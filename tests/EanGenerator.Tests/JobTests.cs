@@ -217,12 +217,12 @@ namespace EanGenerator.Tests {
                 App.Login(form, "zip@example.com"); App.Batch();
                 App.Click(form, "取消全选");
                 var grid = App.Get<DataGridView>("codeGrid"); for (int i = 0; i < 150; i++) grid.Rows[i].Cells[0].Value = true;
-                var progress = new List<string>(); Label("batchSummary").TextChanged += (s, e) => progress.Add(Label("batchSummary").Text);
+                string loaded = Label("batchSummary").Text; var progress = new List<string>(); Label("batchSummary").TextChanged += (s, e) => progress.Add(Label("batchSummary").Text);
                 string path = Path.Combine(App.Data, "images.zip");
                 App.SaveAs = path;
                 try { App.Click(form, "批量导出条码图片 ZIP"); } finally { App.SaveAs = null; }
                 Assert.Contains("已导出 150 张条码图片。", App.Until("已导出"));
-                Assert.Equal(new[] { "正在打包条码图片 0 / 150", "正在打包条码图片 100 / 150", "正在打包条码图片 150 / 150", "本批 10,000 个 EAN-13" }, progress);
+                Assert.Equal(new[] { "正在打包条码图片 0 / 150", "正在打包条码图片 100 / 150", "正在打包条码图片 150 / 150", loaded }, progress);
                 using (var zip = ZipFile.OpenRead(path)) {
                     Assert.Equal(App.Codes().Take(150).Select(c => c + ".png"), zip.Entries.Select(e => e.FullName));
                     Assert.All(zip.Entries, e => Assert.True(e.Length > 0));
