@@ -25,7 +25,7 @@ namespace EanGeneratorApp {
         static string session = "", savedEmail = "", device = "";
         static bool authorized;
         static TextBox email, otp, key, prefix, start;
-        static Label state, batchSummary, selectedCode, selectionSummary, emptyHint, totalSummary;
+        static Label licenseState, batchSummary, selectedCode, selectionSummary, emptyHint, totalSummary;
         static Button generateButton, exportButton, exportTextButton, copyButton, zipButton, checkButton;
         static PictureBox picture;
         static ComboBox region;
@@ -103,8 +103,8 @@ namespace EanGeneratorApp {
             authLayout.Controls.Add(login, 1, 2);
             var activate = Button("激活本机", () => { RequireLogin(); Call("/v1/license/activate", new { device = device, key = key.Text.Trim() }, true); RefreshLicense(); });
             authLayout.Controls.Add(activate, 2, 2);
-            state = new Label { Text = "尚未验证授权", Dock = DockStyle.Fill, ForeColor = Color.DarkRed, TextAlign = ContentAlignment.MiddleLeft };
-            authLayout.Controls.Add(state, 0, 3); authLayout.SetColumnSpan(state, 3);
+            licenseState = new Label { Text = "尚未验证授权", Dock = DockStyle.Fill, ForeColor = Color.DarkRed, TextAlign = ContentAlignment.MiddleLeft };
+            authLayout.Controls.Add(licenseState, 0, 3); authLayout.SetColumnSpan(licenseState, 3);
             var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3 };
             main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 24)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 44)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32));
             root.Controls.Add(main, 0, 2);
@@ -206,11 +206,11 @@ namespace EanGeneratorApp {
             // Any failure, including a missing login or a network error, leaves the app
             // unauthorised with the generate button disabled. It never keeps a previous "active"
             // state.
-            try { RequireLogin(); var r = Call("/v1/license/status", new { device = device }, true); var active = Convert.ToBoolean(r["active"]); authorized = active; generateButton.Enabled = active; state.ForeColor = active ? Color.DarkGreen : Color.DarkRed;
+            try { RequireLogin(); var r = Call("/v1/license/status", new { device = device }, true); var active = Convert.ToBoolean(r["active"]); authorized = active; generateButton.Enabled = active; licenseState.ForeColor = active ? Color.DarkGreen : Color.DarkRed;
                 // If expiresAt does not parse as a date, its raw text is shown unchanged.
                 DateTimeOffset expires; var expiry = DateTimeOffset.TryParse(Convert.ToString(r["expiresAt"]), out expires) ? expires.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : Convert.ToString(r["expiresAt"]);
-                state.Text = active ? "授权有效，截止：" + expiry : "当前电脑尚未激活或授权已到期"; if (active) RefreshStats(); }
-            catch (Exception ex) { authorized = false; generateButton.Enabled = false; state.ForeColor = Color.DarkRed; state.Text = "授权验证失败：" + ex.Message; }
+                licenseState.Text = active ? "授权有效，截止：" + expiry : "当前电脑尚未激活或授权已到期"; if (active) RefreshStats(); }
+            catch (Exception ex) { authorized = false; generateButton.Enabled = false; licenseState.ForeColor = Color.DarkRed; licenseState.Text = "授权验证失败：" + ex.Message; }
         }
         static void RefreshStats() {
             try { var r = Call("/v1/batches/stats", new { device = device }, true); totalSummary.Text = "累计生成：" + Convert.ToInt64(r["total"]).ToString("N0") + " 个"; }

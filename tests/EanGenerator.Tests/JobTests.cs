@@ -68,7 +68,7 @@ namespace EanGenerator.Tests {
                 string token = App.Get<string>("session"), file = Path.Combine(App.Data, "EAN13Generator", "session.dat");
                 Assert.Matches("^[0-9a-f]{32}$", token);
                 Assert.DoesNotContain(token, Encoding.UTF8.GetString(File.ReadAllBytes(file)));
-                Assert.Equal(Refused, Label("state").Text);
+                Assert.Equal(Refused, Label("licenseState").Text);
             });
         }
 
@@ -79,8 +79,8 @@ namespace EanGenerator.Tests {
             App.Ui(form => {
                 Assert.Equal(token, App.Get<string>("session"));
                 Assert.Equal("saved@example.com", App.Get<TextBox>("email").Text);
-                App.Wait(() => Label("state").Text != "尚未验证授权");
-                Assert.Equal(Refused, Label("state").Text);
+                App.Wait(() => Label("licenseState").Text != "尚未验证授权");
+                Assert.Equal(Refused, Label("licenseState").Text);
             });
         }
 
@@ -89,11 +89,11 @@ namespace EanGenerator.Tests {
                 App.Login(form, "licence@example.com");
                 App.Set("authorized", true); App.Get<Button>("generateButton").Enabled = true;
                 App.Run("RefreshLicense");
-                Assert.Equal(Refused, Label("state").Text);
+                Assert.Equal(Refused, Label("licenseState").Text);
                 Assert.False(App.Get<bool>("authorized")); Assert.False(App.Get<Button>("generateButton").Enabled);
                 App.Set("authorized", true);
                 App.Offline(() => App.Run("RefreshLicense"));
-                Assert.Equal("授权验证失败：无法连接授权服务，请检查网络或稍后重试。", Label("state").Text);
+                Assert.Equal("授权验证失败：无法连接授权服务，请检查网络或稍后重试。", Label("licenseState").Text);
                 Assert.False(App.Get<bool>("authorized")); Assert.False(App.Get<Button>("generateButton").Enabled);
             });
         }
