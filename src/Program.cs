@@ -26,7 +26,7 @@ namespace EanGeneratorApp {
         static bool authorized;
         static TextBox email, otp, key, prefix, start;
         static Label licenseState, batchSummary, selectedCode, selectionSummary, emptyHint, totalSummary;
-        static Button generateButton, exportButton, exportTextButton, copyButton, zipButton, checkButton;
+        static Button generateButton, exportCsvButton, exportTextButton, copyButton, zipButton, checkButton;
         static PictureBox picture;
         static ComboBox region;
         static DataGridView codeGrid;
@@ -164,7 +164,7 @@ namespace EanGeneratorApp {
             rightLayout.Controls.Add(picture, 0, 1);
             copyButton = Button("复制勾选号码", () => CopySelected()); copyButton.Enabled = false; rightLayout.Controls.Add(copyButton, 0, 2);
             exportTextButton = Button("导出勾选号码 TXT", () => ExportSelected(false)); exportTextButton.Enabled = false; rightLayout.Controls.Add(exportTextButton, 0, 3);
-            exportButton = Button("导出勾选号码 CSV", () => ExportSelected(true)); exportButton.Enabled = false; rightLayout.Controls.Add(exportButton, 0, 4);
+            exportCsvButton = Button("导出勾选号码 CSV", () => ExportSelected(true)); exportCsvButton.Enabled = false; rightLayout.Controls.Add(exportCsvButton, 0, 4);
             zipButton = Button("批量导出条码图片 ZIP", () => ExportImages()); zipButton.Enabled = false; rightLayout.Controls.Add(zipButton, 0, 5);
             rightLayout.Controls.Add(Button("保存当前条码 PNG", () => SavePreview()), 0, 6);
             checkButton = Button("批量自检（非平台可用性）", () => CheckCurrentBatch()); checkButton.Enabled = false; rightLayout.Controls.Add(checkButton, 0, 7);
@@ -298,13 +298,13 @@ namespace EanGeneratorApp {
             // batch.
             allChecked = true; selectionExceptions.Clear(); codeGrid.RowCount = codes.Count; codeGrid.ClearSelection(); codeGrid.CurrentCell = codeGrid.Rows[0].Cells[1]; codeGrid.Invalidate(); emptyHint.Visible = false;
             batchSummary.Text = listSummary = "本批 10,000 个 · 服务器用时 " + (Convert.ToDouble(result["elapsedMs"]) / 1000.0).ToString("0.00") + " 秒";
-            UpdateSelectionSummary(); exportButton.Enabled = true; exportTextButton.Enabled = true; copyButton.Enabled = true; zipButton.Enabled = true; checkButton.Enabled = true; Preview(codes[0]);
+            UpdateSelectionSummary(); exportCsvButton.Enabled = true; exportTextButton.Enabled = true; copyButton.Enabled = true; zipButton.Enabled = true; checkButton.Enabled = true; Preview(codes[0]);
         }
         /// <summary>
         /// The old preview is detached from the PictureBox before it is disposed, so the control
         /// never paints a disposed image.
         /// </summary>
-        static void ClearList() { codes.Clear(); currentBatchId = ""; codeGrid.RowCount = 0; allChecked = true; selectionExceptions.Clear(); emptyHint.Visible = true; batchSummary.Text = listSummary = "尚未生成"; selectedCode.Text = "点击列表中的号码查看条码"; Image old = picture.Image; picture.Image = null; if (old != null) old.Dispose(); exportButton.Enabled = false; exportTextButton.Enabled = false; copyButton.Enabled = false; zipButton.Enabled = false; checkButton.Enabled = false; UpdateSelectionSummary(); }
+        static void ClearList() { codes.Clear(); currentBatchId = ""; codeGrid.RowCount = 0; allChecked = true; selectionExceptions.Clear(); emptyHint.Visible = true; batchSummary.Text = listSummary = "尚未生成"; selectedCode.Text = "点击列表中的号码查看条码"; Image old = picture.Image; picture.Image = null; if (old != null) old.Dispose(); exportCsvButton.Enabled = false; exportTextButton.Enabled = false; copyButton.Enabled = false; zipButton.Enabled = false; checkButton.Enabled = false; UpdateSelectionSummary(); }
         static void CheckCurrentBatch() { if (currentBatchId.Length == 0) throw new Exception("请先生成或打开一个批次。"); var r = Call("/v1/batches/check", new { device = device, batchId = currentBatchId }, true); MessageBox.Show("格式及校验位通过：" + Convert.ToInt32(r["formatValid"]).ToString("N0") + " / " + Convert.ToInt32(r["count"]).ToString("N0") + "\r\n本系统发号记录：" + Convert.ToInt32(r["recorded"]).ToString("N0") + "\r\n\r\n此检测不验证 GS1 注册或亚马逊等平台是否接受。", "批量自检"); }
         static List<string> CreateBatch(string p, bool sequential, string startNumber, int n) {
             foreach (char ch in p) if (ch < '0' || ch > '9') throw new Exception("前缀只能填写数字。");

@@ -137,7 +137,7 @@ namespace EanGenerator.Tests {
                 Assert.Equal(10000, App.Get<DataGridView>("codeGrid").RowCount);
                 Assert.Equal(result["batchId"], App.Get<string>("currentBatchId"));
                 Assert.StartsWith("本批 10,000 个 · 服务器用时 ", Label("batchSummary").Text);
-                Assert.True(App.Get<Button>("exportButton").Enabled && App.Get<Button>("zipButton").Enabled && App.Get<Button>("checkButton").Enabled);
+                Assert.True(App.Get<Button>("exportCsvButton").Enabled && App.Get<Button>("zipButton").Enabled && App.Get<Button>("checkButton").Enabled);
             });
         }
 
@@ -166,7 +166,7 @@ namespace EanGenerator.Tests {
                 Assert.Empty(App.Codes()); Assert.Equal(0, App.Get<DataGridView>("codeGrid").RowCount);
                 Assert.Null(App.Get<PictureBox>("picture").Image); Assert.Equal("", App.Get<string>("currentBatchId"));
                 Assert.Equal("已勾选 0 / 0 个", Label("selectionSummary").Text);
-                Assert.False(App.Get<Button>("copyButton").Enabled || App.Get<Button>("exportTextButton").Enabled || App.Get<Button>("exportButton").Enabled || App.Get<Button>("zipButton").Enabled || App.Get<Button>("checkButton").Enabled);
+                Assert.False(App.Get<Button>("copyButton").Enabled || App.Get<Button>("exportTextButton").Enabled || App.Get<Button>("exportCsvButton").Enabled || App.Get<Button>("zipButton").Enabled || App.Get<Button>("checkButton").Enabled);
                 Assert.Equal(10000, Convert.ToInt32(((Dictionary<string, object>)App.Run("Call", "/v1/batches/check", new { device = App.Get<string>("device"), batchId = batch["batchId"] }, true))["recorded"]));
             });
         }
