@@ -191,7 +191,7 @@ namespace EanGeneratorApp {
             var data = Encoding.UTF8.GetBytes(Json.Serialize(payload));
             try {
                 using (var stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
-                using (var response = (HttpWebResponse)request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return Json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());
+                using (var response = request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return Json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());
             } catch (WebException ex) {
                 // A JSON error body with an "error" field becomes the user-facing message and
                 // propagates. Any other body (no such field, or not JSON at all, as from a gateway)
